@@ -1,0 +1,15 @@
+namespace IxvaLio.UI;
+
+static class ApplicationConfiguration
+{
+    /// <summary>
+    /// Program.Main calls this before any form is created.
+    /// </summary>
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        // 系统级高 DPI 感知。
+        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+    }
+}
