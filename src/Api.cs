@@ -132,7 +132,7 @@ sealed class Api
     /// </summary>
     public async Task<JsonElement> UploadAsync(string path, string mime)
     {
-        var bytes = await File.ReadAllBytesAsync(path);
+        var bytes = File.ReadAllBytes(path);
         using var form = new MultipartFormDataContent();
         // MediaTypeHeaderValue throws FormatException if mime is not a valid media type.
         var fc = new ByteArrayContent(bytes); fc.Headers.ContentType = new(mime);

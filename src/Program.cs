@@ -21,7 +21,6 @@ static class Program
             return;
         }
         ApplicationConfiguration.Initialize();
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Theme.Load();
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);

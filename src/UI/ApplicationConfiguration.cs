@@ -9,7 +9,5 @@ static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        // 系统级高 DPI 感知。
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }

@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Text.Json;
-using IxvaLio.Util;
 
 namespace IxvaLio.UI;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using IxvaLio.Network;
 
 namespace IxvaLio.UI;
 

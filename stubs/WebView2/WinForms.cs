@@ -1,0 +1,35 @@
+// 替身：Edge WebView2 控件（见 Core.cs）。控件里依次列出收到的地址和脚本。
+using Microsoft.Web.WebView2.Core;
+
+namespace Microsoft.Web.WebView2.WinForms;
+
+public class WebView2 : Control
+{
+    readonly ListBox _log = new() { Dock = DockStyle.Fill, IntegralHeight = false, HorizontalScrollbar = true };
+    Uri? _source;
+
+    public WebView2()
+    {
+        Controls.Add(_log);
+    }
+
+    public CoreWebView2? CoreWebView2 { get; private set; }
+
+    public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
+    {
+        CoreWebView2 ??= new CoreWebView2(line => _log.Items.Add(line), SynchronizationContext.Current);
+        return Task.CompletedTask;
+    }
+
+    public Uri? Source
+    {
+        get => _source;
+        set
+        {
+            _source = value;
+            if (value == null) return;
+            EnsureCoreWebView2Async();
+            CoreWebView2!.Navigate(value.AbsoluteUri);
+        }
+    }
+}
