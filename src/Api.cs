@@ -7,7 +7,8 @@ namespace IxvaLio;
 /// <summary>HTTP API 客户端。</summary>
 sealed class Api
 {
-    const string BaseUrl = "https://im.chat-service.example";
+    /// <summary>API 与 WebSocket 的根地址：设置了环境变量 IXVALIO_SERVER 时用它。</summary>
+    internal static readonly string BaseUrl = Environment.GetEnvironmentVariable("IXVALIO_SERVER") is { Length: > 0 } server ? server.TrimEnd('/') : "https://im.chat-service.example";
     public string? Token { get; set; }
     readonly HttpClient http = new();
 
@@ -205,7 +206,7 @@ sealed class Api
         // This uses a separate client with a 10-second timeout and no bearer token. A failing
         // status throws HttpRequestException, not ApiException.
         using var c = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-        var s = await c.GetStringAsync("https://www.chat-service.example/pc-version.json").ConfigureAwait(false);
+        var s = await c.GetStringAsync((Environment.GetEnvironmentVariable("IXVALIO_SITE") is { Length: > 0 } site ? site.TrimEnd('/') : "https://www.chat-service.example") + "/pc-version.json").ConfigureAwait(false);
         using var d = JsonDocument.Parse(s);
         return d.RootElement.Clone();
     }

@@ -52,7 +52,8 @@ internal sealed class WsClient : IDisposable
 
     private async Task LoopAsync(string token, CancellationToken ct)
     {
-        var url = "wss://im.chat-service.example/ws?token=" + Uri.EscapeDataString(token);
+        // https 变成 wss，http 变成 ws。
+        var url = (Api.BaseUrl.StartsWith("https") ? "wss" + Api.BaseUrl.Substring(5) : "ws" + Api.BaseUrl.Substring(4)) + "/ws?token=" + Uri.EscapeDataString(token);
         while (!ct.IsCancellationRequested)
         {
             try
