@@ -40,6 +40,8 @@ static class App
 
     public static void Logout()
     {
+        // The server session ends first, so the device leaves 登录设备管理. A failure is ignored.
+        try { Api.LogoutAsync().GetAwaiter().GetResult(); } catch { }
         Ws.Disconnect();
         Current.Clear();
         Api.Token = "";

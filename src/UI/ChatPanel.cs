@@ -53,7 +53,6 @@ sealed class ChatPanel : UserControl
         _avatarPic = new PictureBox { Bounds = new(14, 10, 38, 38), SizeMode = PictureBoxSizeMode.CenterImage, BackColor = System.Drawing.Color.Transparent };
         _ = LoadChatAvatarAsync();
         _status.Text = "微信在线 · 消息实时同步"; _status.Font = Theme.FontSmall; _status.ForeColor = Theme.Sub;
-        _status.Bounds = new(18, 31, 320, 16);
         var voice = new Button { Text = "语音" };
         var video = new Button { Text = "视频" };
         var search = new Button { Text = "搜索" };
@@ -193,9 +192,10 @@ sealed class ChatPanel : UserControl
         {
             try
             {
-                // The chosen sticker is uploaded as PNG and sent as an image message. The whole
+                // The chosen sticker is uploaded as PNG and sent as an image message. SendMediaAsync
+                // takes the upload response itself, as PickAndSendAsync hands it. The whole
                 // conversation is then reloaded instead of appending one bubble.
-                var file = J.Obj(await App.Api.UploadAsync(form.SelectedFile, "image/png"), "file");
+                var file = await App.Api.UploadAsync(form.SelectedFile, "image/png");
                 await App.Api.SendMediaAsync(ConvId, "image", "[表情包]", file);
                 await ReloadAsync();
             }
@@ -434,14 +434,13 @@ sealed class ChatPanel : UserControl
         await LoadMessagesAsync();
     }
 
-    private void EnterSelectMode(long firstId)
+    private void EnterSelectMode(Message first, Control bubble)
     {
         _selectMode = true;
-        _selected.Clear(); _selected.Add(firstId);
+        _selected.Clear();
         _selectBar.Visible = true;
-        foreach (Control c in _messages.Controls)
-            if (c is MessageBubble b) { b.Selected = true; b.Invalidate(); }
-        UpdateSelectBar();
+        // Only the message the menu was opened on starts out selected.
+        ToggleSelect(first, bubble);
     }
 
     private void ExitSelectMode()
@@ -509,7 +508,7 @@ sealed class ChatPanel : UserControl
         // is shown as "未识别到内容".
         if ("voice".Equals(m.Type) && !string.IsNullOrEmpty(m.FileId))
             menu.Items.Add("转文字", null, async (_, _) => { try { var r = await App.Api.AsrAsync(m.FileId); string t = J.Str(r, "text"); if (string.IsNullOrEmpty(t)) t = "未识别到内容"; MessageBox.Show(this, t, "语音转文字"); } catch (Exception ex) { ShowToast(ex.Message); } });
-        menu.Items.Add("多选", null, (_, _) => EnterSelectMode(m.Id));
+        menu.Items.Add("多选", null, (_, _) => EnterSelectMode(m, bubble));
         menu.Items.Add("收藏", null, async (_, _) => { try { await App.Api.AddFavoriteAsync(m.Id); ShowToast("已收藏"); } catch (Exception ex) { ShowToast(ex.Message); } });
         menu.Items.Add("转发", null, async (_, _) => await ForwardAsync(m));
         // Recall and edit are offered only for your own text messages.

@@ -124,7 +124,7 @@ internal sealed class GroupInfoForm : Form
     {
         try
         {
-            await App.Api.UpdateGroupAsync(_convId, new { announcement = _notice.Text.Trim() });
+            await App.Api.UpdateGroupAsync(_convId, new { notice = _notice.Text.Trim() });
             _status.Text = "群公告已更新";
         }
         catch (Exception e) { MessageBox.Show(this, e.Message, "发布公告失败"); }

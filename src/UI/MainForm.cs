@@ -370,6 +370,7 @@ internal sealed class MainForm : Form
     {
         _tab = index;
         _rail.Active = index;
+        _rail.Invalidate();
         if (index == 0)
         {
             _listTitle.Text = "消息";
@@ -503,6 +504,8 @@ internal sealed class MainForm : Form
             _chat.Dispose();
         }
         _chat = new ChatPanel(conv);
+        // 自己发出的消息也刷新会话列表，和收到推送时一样。
+        _chat.MessageSent += sent => _ = LoadConvsAsync();
         _content.Controls.Add(_chat);
         // Unread is cleared locally so the re-rendered row loses its badge without waiting for the
         // next refresh.

@@ -16,8 +16,8 @@ internal sealed class MessageBubble : Control
         // The extra 8 px covers the bubble's 4 px top offset plus 4 px below it.
         Height = bh + 8;
         // 44 is the 36 px avatar plus an 8 px gap, and it matches bubbleX for other people's
-        // messages.
-        Width = (showAvatar ? 44 : 0) + bw + 12;
+        // messages, which keep the column whether or not the avatar is shown.
+        Width = (message.Mine ? 0 : 44) + bw + 12;
     }
 
     public bool ShowAvatar { get; set; }

@@ -100,7 +100,7 @@ internal sealed class MomentsForm : Form
             card.Controls.Add(body);
             y += body.Height + 6;
         }
-        var images = J.Obj(m, "images");
+        var images = m.TryGetProperty("images", out var imgs) ? imgs : default;
         int imageCount = images.ValueKind == JsonValueKind.Array ? images.GetArrayLength() : 0;
         if (imageCount > 0)
         {
@@ -133,7 +133,7 @@ internal sealed class MomentsForm : Form
             card.Controls.Add(play);
             y += 40;
         }
-        var likes = J.Obj(m, "likes");
+        var likes = m.TryGetProperty("likes", out var ls) ? ls : default;
         int likeCount = likes.ValueKind == JsonValueKind.Array ? likes.GetArrayLength() : 0;
         // The label reads 取消赞 when the post is already liked. The count is shown only when it is
         // above zero.
