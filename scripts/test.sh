@@ -8,4 +8,4 @@ port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0));
 trap 'kill "$(cat "$work/state.json.pid" 2>/dev/null)" 2>/dev/null; rm -rf "$work"' EXIT
 scripts/server.sh "$port" "$work/state.json"
 export IXVALIO_SERVER="http://127.0.0.1:$port" IXVALIO_SITE="http://127.0.0.1:$port" XDG_CONFIG_HOME="$work/config" MONO_IOMAP=all
-xvfb-run -a -s "-screen 0 1280x800x24" dotnet test tests/IxvaLio.Tests/IxvaLio.Tests.csproj -c Release --no-build "$@"
+xvfb-run -a -s "-screen 0 1280x800x24" bash -c 'openbox & sleep 1; dotnet test "$@"' _ tests/IxvaLio.Tests/IxvaLio.Tests.csproj -c Release --no-build "$@"

@@ -145,3 +145,34 @@ static class Ui
     public static List<JsonElement> Items(JsonElement e, string name) =>
         e.TryGetProperty(name, out var a) ? a.EnumerateArray().ToList() : new List<JsonElement>();
 }
+
+static class Dialogs
+{
+    /// <summary>在 Mono 的文件对话框里输入完整路径并按“打开/保存”。</summary>
+    public static Func<Form, Task> PickFile(string path) => async f =>
+    {
+        await Task.Delay(200);
+        var name = Ui.All(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown && c.GetType() == typeof(ComboBox));
+        name.Text = path;
+        var ok = f.AcceptButton as Button ?? Ui.All(f).OfType<Button>().First(b => b.Text.Contains("Open") || b.Text.Contains("Save"));
+        Ui.Click(ok);
+    };
+
+    /// <summary>列表对话框：选中第一个符合的条目并双击。</summary>
+    public static Func<Form, Task> DoubleClickItem(string part) => async f =>
+    {
+        var list = Ui.All(f).OfType<ListBox>().First();
+        await Ui.Until(() => list.Items.Cast<object>().Any(i => i.ToString()!.Contains(part)), "列表条目 " + part);
+        list.SelectedIndex = list.Items.Cast<object>().Select(i => i.ToString()!).ToList().FindIndex(i => i.Contains(part));
+        Ui.DoubleClick(list);
+    };
+
+    /// <summary>Prompt：依次填入各字段，再按确定。</summary>
+    public static Func<Form, Task> Fill(params string[] values) => f =>
+    {
+        var boxes = Ui.All(f).OfType<TextBox>().ToList();
+        for (int i = 0; i < values.Length; i++) boxes[i].Text = values[i];
+        Ui.Click(f, "确定");
+        return Task.CompletedTask;
+    };
+}
