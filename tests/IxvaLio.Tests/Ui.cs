@@ -53,7 +53,9 @@ static class Ui
             else if (Handlers.Count > 0)
             {
                 Seen.Add(f);
-                _ = Handlers.Dequeue()(f);
+                // Posted, so that a modal opened by the handler does not run inside this Tick.
+                var handler = Handlers.Dequeue();
+                Context.Post(_ => handler(f), null);
             }
         }
     }
@@ -69,7 +71,7 @@ static class Ui
             task = body();
             task.ContinueWith(_ => done.Set());
         }, null);
-        if (!done.Wait(TimeSpan.FromSeconds(60))) throw new TimeoutException("UI 测试超时");
+        if (!done.Wait(TimeSpan.FromSeconds(60))) throw new TimeoutException("UI 测试超时；消息框：" + string.Join(" / ", Boxes) + "；窗体：" + string.Join(" / ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + ":" + f.Text)));
         task!.GetAwaiter().GetResult();
     }
 
