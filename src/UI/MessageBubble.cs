@@ -36,7 +36,8 @@ internal sealed class MessageBubble : Control
     {
         Graphics g = e.Graphics;
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        g.Clear(Color.Transparent);
+        // A plain Control cannot clear to transparent (it shows black), so the chat background is used.
+        g.Clear(Parent?.BackColor ?? Theme.BgChat);
 
         int bw = BubbleWidth;
         // Height is re-measured at bw - 24, the text width left inside the bubble after its side

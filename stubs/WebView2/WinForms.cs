@@ -5,7 +5,7 @@ namespace Microsoft.Web.WebView2.WinForms;
 
 public class WebView2 : Control
 {
-    readonly ListBox _log = new() { Dock = DockStyle.Fill, IntegralHeight = false, HorizontalScrollbar = true };
+    readonly ListBox _log = new() { Dock = DockStyle.Fill, IntegralHeight = false, HorizontalScrollbar = true, BackColor = Color.White, ForeColor = Color.Black };
     Uri? _source;
 
     public WebView2()
