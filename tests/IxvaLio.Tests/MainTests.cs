@@ -77,6 +77,11 @@ public class MainTests
         var mine = new MessageBubble(new Message { Body = "我的", Mine = true }, true);
         Assert.Equal(44 + other.BubbleWidth + 12, other.Width);
         Assert.Equal(mine.BubbleWidth + 12, mine.Width);
+        using var host = new Panel { BackColor = Theme.BgChat, Size = new Size(600, 100) };
+        host.Controls.Add(other);
+        using var bmp = new Bitmap(other.Width, other.Height);
+        other.DrawToBitmap(bmp, new Rectangle(0, 0, other.Width, other.Height));
+        Assert.Equal(Theme.BgChat.ToArgb(), bmp.GetPixel(other.Width - 2, other.Height - 2).ToArgb());
         await Task.CompletedTask;
     });
 
