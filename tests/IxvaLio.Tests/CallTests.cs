@@ -7,7 +7,8 @@ namespace IxvaLio.Tests;
 /// <summary>WebView2 替身不运行网页：它依次记下收到的地址和脚本，测试读的就是这份记录。</summary>
 public class CallTests
 {
-    static List<string> Page(Form form) => Ui.All(Ui.Field<WebView2>(form, "_web")).OfType<ListBox>().Single().Items.Cast<string>().ToList();
+    static ListBox Log(Form form) => Ui.All(Ui.Field<WebView2>(form, "_web")).OfType<ListBox>().Single();
+    static List<string> Page(Form form) => Log(form).Items.Cast<string>().ToList();
 
     [Fact]
     public void J11_a_video_call_injects_the_token_reloads_then_starts_with_this_conversation() => Ui.Run(async () =>
@@ -22,7 +23,7 @@ public class CallTests
         Assert.Equal("https://im.chat-service.example/", page[0]);
         Assert.Contains("localStorage.setItem('imchat_token','" + App.Current.Token + "');location.reload();", page[1]);
         Assert.Contains("IM.call.start({\"conv\":101,\"g\":\"direct\",\"peer\":{\"id\":2,\"name\":" + System.Text.Json.JsonSerializer.Serialize("李四") + "}},'video')", page[2]);
-        var log = Ui.All(Ui.Field<WebView2>(call, "_web")).OfType<ListBox>().Single();
+        var log = Log(call);
         call.Close();
         Assert.Contains("IM.call.hangup()", log.Items.Cast<string>().Last());
     });

@@ -22,7 +22,7 @@ public class ChatTests
         await Ui.CallAsync(chat, "PickAndSendAsync", true);
         Ui.Next(Dialogs.PickFile(TempFile("j6-report.bin", 3 * 1024)));
         await Ui.CallAsync(chat, "PickAndSendAsync", false);
-        var sent = (await App.Api.MessagesAsync(102)).Skip(0).Reverse().Take(2).ToList();
+        var sent = (await App.Api.MessagesAsync(102)).AsEnumerable().Reverse().Take(2).ToList();
         Assert.Equal(("file", "image"), (sent[0].Type, sent[1].Type));
         Assert.All(sent, m => Assert.NotEqual("", m.FileUrl));
         var area = Ui.Field<Panel>(chat, "_messages");

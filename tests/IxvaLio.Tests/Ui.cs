@@ -84,13 +84,10 @@ static class Ui
             if (DateTime.Now > end) throw new TimeoutException("等待超时：" + what);
     }
 
-    public static Task<string> Box(string part) => UntilValue(() => Boxes.FirstOrDefault(b => b.Contains(part)), "消息框 " + part);
-
-    static async Task<T> UntilValue<T>(Func<T?> get, string what)
+    public static async Task<string> Box(string part)
     {
-        T? v = default;
-        await Until(() => (v = get()) != null, what);
-        return v!;
+        await Until(() => Boxes.Any(b => b.Contains(part)), "消息框 " + part);
+        return Boxes.First(b => b.Contains(part));
     }
 
     public static object? Call(object target, string method, params object?[] args)
