@@ -54,6 +54,14 @@ internal sealed class CallOnlineForm : Form
         Controls.Add(shareBtn);
 
         Load += async (_, _) => await InitAsync();
+        // A user's close only hides it, so the page keeps answering calls. Other closes (exit,
+        // logout) still close it.
+        FormClosing += (_, e) =>
+        {
+            if (e.CloseReason != CloseReason.UserClosing) return;
+            e.Cancel = true;
+            HideToBackground();
+        };
     }
 
     public async void ShowCallWindow()

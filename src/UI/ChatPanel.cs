@@ -260,7 +260,7 @@ sealed class ChatPanel : UserControl
         // Your own messages are right-aligned with a 20 px margin but never start left of 16 px.
         // In an 800 px wide area a 220 px bubble goes at x = 560.
         int x = message.Mine ? Math.Max(16, _messages.ClientSize.Width - bubbleCtrl.Width - 20) : 16;
-        bubbleCtrl.Location = new(x, _lastY);
+        bubbleCtrl.Location = new(x, _lastY + _messages.AutoScrollPosition.Y);
         _lastY += bubbleCtrl.Height + 6;
         _messages.Controls.Add(bubbleCtrl);
 
@@ -274,7 +274,7 @@ sealed class ChatPanel : UserControl
             foreach (var r in _reads) if (r.lastRead >= message.Seq) cnt++;
             string label = _group ? (cnt > 0 ? "已读 " + cnt + "/" + _reads.Count : "未读") : (cnt > 0 ? "已读" : "未读");
             var rl = new Label { Text = label, Font = Theme.FontSmall, ForeColor = Theme.Sub, AutoSize = true };
-            rl.Location = new(Math.Max(16, _messages.ClientSize.Width - 80), _lastY);
+            rl.Location = new(Math.Max(16, _messages.ClientSize.Width - 80), _lastY + _messages.AutoScrollPosition.Y);
             _lastY += rl.Height + 2;
             _messages.Controls.Add(rl);
         }
@@ -294,7 +294,7 @@ sealed class ChatPanel : UserControl
         // px top that _lastY starts from.
         foreach (Control c in _messages.Controls)
         {
-            c.Location = new(c.Location.X, y);
+            c.Location = new(c.Location.X, y + _messages.AutoScrollPosition.Y);
             y += c.Height + 6;
         }
         _lastY = y;
@@ -497,6 +497,7 @@ sealed class ChatPanel : UserControl
         if (MessageBox.Show(this, "删除选中的 " + _selected.Count + " 条消息？", "提示", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
         await App.Api.DeleteMessagesAsync(_selected.ToArray());
         ExitSelectMode();
+        await ReloadAsync();
     }
 
     private void AttachMessageMenu(Control bubble, Message m)

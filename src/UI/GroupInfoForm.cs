@@ -16,7 +16,7 @@ internal sealed class GroupInfoForm : Form
         _convId = convId;
         Text = "群信息 · " + name;
         StartPosition = FormStartPosition.CenterParent;
-        Size = new Size(520, 560);
+        Size = new Size(600, 560);
         Font = Theme.FontUI;
         BackColor = Theme.BgList;
 
@@ -91,7 +91,7 @@ internal sealed class GroupInfoForm : Form
     {
         var b = new Button { Text = text, Width = 130, Height = 34 };
         b.FlatStyle = FlatStyle.Flat;
-        b.BackColor = Color.White;
+        b.BackColor = Theme.Card;
         b.ForeColor = Theme.Text;
         b.Margin = new Padding(0, 0, 8, 0);
         return b;

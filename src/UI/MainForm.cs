@@ -60,7 +60,7 @@ internal sealed class MainForm : Form
         _contactTools = new FlowLayoutPanel
         {
             Dock = DockStyle.Top, Height = 44, Visible = false, Padding = new Padding(6),
-            BackColor = Theme.BgList
+            BackColor = Theme.BgList, WrapContents = false
         };
         _contactTools.Controls.Add(ToolButton("加好友", async (_, _) => await AddFriendAsync()));
         _contactTools.Controls.Add(ToolButton("好友申请", async (_, _) => await FriendRequestsAsync()));
@@ -69,8 +69,8 @@ internal sealed class MainForm : Form
         // Docked controls are laid out in reverse order of adding. _listTitle, added last, takes
         // the top edge first, _contactTools sits under it, and _listFlow fills what is left.
         // Changing the order moves the toolbar above the title.
-        _listHost.Controls.Add(_contactTools);
         _listHost.Controls.Add(_listFlow);
+        _listHost.Controls.Add(_contactTools);
         _listHost.Controls.Add(_listTitle);
 
         _content.Dock = DockStyle.Fill;
@@ -172,7 +172,7 @@ internal sealed class MainForm : Form
     {
         var b = new Button { Text = text, Width = 92, Height = 32 };
         b.FlatStyle = FlatStyle.Flat;
-        b.BackColor = Color.White;
+        b.BackColor = Theme.Card;
         b.ForeColor = Theme.Text;
         b.Font = Theme.FontUI;
         b.Margin = new Padding(0, 0, 8, 0);
@@ -507,6 +507,8 @@ internal sealed class MainForm : Form
         // 自己发出的消息也刷新会话列表，和收到推送时一样。
         _chat.MessageSent += sent => _ = LoadConvsAsync();
         _content.Controls.Add(_chat);
+        // The profile card may still be in _content, so the chat is brought in front of it.
+        _chat.BringToFront();
         // Unread is cleared locally so the re-rendered row loses its badge without waiting for the
         // next refresh.
         conv.Unread = 0;
@@ -535,7 +537,7 @@ internal sealed class MainForm : Form
         wallet.FlatStyle = FlatStyle.Flat;
         wallet.Font = Theme.FontUI;
         wallet.ForeColor = Theme.Text;
-        wallet.BackColor = Color.FromArgb(245, 245, 245);
+        wallet.BackColor = Theme.BgList;
         wallet.Size = new Size(180, 40);
         wallet.Location = new Point(60, 250);
         wallet.FlatAppearance.BorderColor = Theme.Line;
@@ -545,7 +547,7 @@ internal sealed class MainForm : Form
         moments.FlatStyle = FlatStyle.Flat;
         moments.Font = Theme.FontUI;
         moments.ForeColor = Theme.Text;
-        moments.BackColor = Color.FromArgb(245, 245, 245);
+        moments.BackColor = Theme.BgList;
         moments.Size = new Size(180, 40);
         moments.Location = new Point(60, 406);
         moments.FlatAppearance.BorderColor = Theme.Line;
@@ -555,7 +557,7 @@ internal sealed class MainForm : Form
         qrMe.FlatStyle = FlatStyle.Flat;
         qrMe.Font = Theme.FontUI;
         qrMe.ForeColor = Theme.Text;
-        qrMe.BackColor = Color.FromArgb(245, 245, 245);
+        qrMe.BackColor = Theme.BgList;
         qrMe.Size = new Size(180, 40);
         qrMe.Location = new Point(60, 458);
         qrMe.FlatAppearance.BorderColor = Theme.Line;
@@ -569,7 +571,7 @@ internal sealed class MainForm : Form
         notify.FlatStyle = FlatStyle.Flat;
         notify.Font = Theme.FontUI;
         notify.ForeColor = Theme.Text;
-        notify.BackColor = Color.FromArgb(245, 245, 245);
+        notify.BackColor = Theme.BgList;
         notify.Size = new Size(180, 40);
         notify.Location = new Point(60, 510);
         notify.FlatAppearance.BorderColor = Theme.Line;
@@ -579,7 +581,7 @@ internal sealed class MainForm : Form
         settings.FlatStyle = FlatStyle.Flat;
         settings.Font = Theme.FontUI;
         settings.ForeColor = Theme.Text;
-        settings.BackColor = Color.FromArgb(245, 245, 245);
+        settings.BackColor = Theme.BgList;
         settings.FlatAppearance.BorderColor = Theme.Line;
         settings.Click += (_, _) => new SettingsForm().ShowDialog(this);
 
@@ -587,7 +589,7 @@ internal sealed class MainForm : Form
         logout.FlatStyle = FlatStyle.Flat;
         logout.Font = Theme.FontUI;
         logout.ForeColor = Theme.Text;
-        logout.BackColor = Color.FromArgb(245, 245, 245);
+        logout.BackColor = Theme.BgList;
         logout.Size = new Size(180, 40);
         logout.Location = new Point(60, 562);
         logout.FlatAppearance.BorderColor = Theme.Line;

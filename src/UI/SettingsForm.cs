@@ -93,14 +93,15 @@ internal sealed class SettingsForm : Form
         return p;
     }
 
-    private static Button Btn(string text) => new() { Text = text, Width = 440, Height = 40, FlatStyle = FlatStyle.Flat, BackColor = Color.White, ForeColor = Theme.Text, Margin = new Padding(0, 8, 0, 0) };
+    private static Button Btn(string text) => new() { Text = text, Width = 440, Height = 40, FlatStyle = FlatStyle.Flat, BackColor = Theme.Card, ForeColor = Theme.Text, Margin = new Padding(0, 8, 0, 0) };
 
     private async Task SaveProfileAsync()
     {
         try
         {
             // Both fields are trimmed before sending, so whitespace-only input is sent as empty.
-            await App.Api.UpdateMeAsync(new { nickname = _nickname.Text.Trim(), signature = _signature.Text.Trim() });
+            var r = await App.Api.UpdateMeAsync(new { nickname = _nickname.Text.Trim(), signature = _signature.Text.Trim() });
+            App.Current.Save(App.Current.Token!, J.Obj(r, "user"));
             _status.Text = "资料已保存";
         }
         catch (Exception ex) { _status.Text = "保存失败：" + ex.Message; }

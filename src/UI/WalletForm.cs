@@ -51,7 +51,7 @@ internal sealed class WalletForm : Form
         Shown += async (_, _) => { await LoadBalanceAsync(); await LoadAddressAsync(); };
     }
 
-    private static Button Btn(string text) => new() { Text = text, Width = 440, Height = 40, FlatStyle = FlatStyle.Flat, BackColor = Color.White, ForeColor = Theme.Text, Margin = new Padding(0, 8, 0, 0) };
+    private static Button Btn(string text) => new() { Text = text, Width = 440, Height = 40, FlatStyle = FlatStyle.Flat, BackColor = Theme.Card, ForeColor = Theme.Text, Margin = new Padding(0, 8, 0, 0) };
 
     private static string Usdt(long atoms) => (atoms / 1_000_000m).ToString("0.######", CultureInfo.InvariantCulture);
 

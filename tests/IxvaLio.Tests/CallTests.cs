@@ -37,10 +37,16 @@ public class CallTests
         await Ui.Until(() => Page(online).Any(s => s.Contains("window.__imCallWatch = true")), "来电监听");
         Assert.Contains("localStorage.setItem('imchat_token','" + App.Current.Token + "')", Page(online)[1]);
         Assert.False(online.Visible);
-        Ui.Field<NotifyIcon>(main, "_tray").ContextMenuStrip!.Items.Cast<ToolStripItem>().First(i => i.Text == "打开通话窗口").PerformClick();
+        var open = Ui.Field<NotifyIcon>(main, "_tray").ContextMenuStrip!.Items.Cast<ToolStripItem>().First(i => i.Text == "打开通话窗口");
+        open.PerformClick();
         await Ui.Until(() => online.Visible && online.ShowInTaskbar, "打开通话窗口");
         Ui.Click(online, "共享屏幕");
         await Ui.Until(() => Page(online).Last().Contains("IM.call.toggleScreenShare()"), "共享屏幕");
+        online.Close();
+        await Ui.Until(() => !online.Visible, "关闭即转入后台");
+        Assert.False(online.IsDisposed);
+        open.PerformClick();
+        await Ui.Until(() => online.Visible, "再次打开通话窗口");
     });
 
     [Fact]

@@ -96,6 +96,7 @@ public class ChatTests
         Assert.Equal("已选择 2 条", Ui.Field<Label>(chat, "_selectCount").Text);
         await Ui.CallAsync(chat, "DeleteSelectedAsync");
         Assert.DoesNotContain(await App.Api.MessagesAsync(102), m => m.Body.StartsWith("J8 多选"));
+        Assert.DoesNotContain(Bubbles(chat), m => m.Body.StartsWith("J8 多选"));
         Assert.False(Ui.Field<Panel>(chat, "_selectBar").Visible);
     });
 
@@ -145,6 +146,8 @@ public class ChatTests
         var members = Ui.Field<ListBox>(form, "_members");
         await Ui.Until(() => members.Items.Count == 3, "成员");
         Assert.Equal(new[] { "张三（群主）", "李四（管理员）", "王五" }, members.Items.Cast<string>());
+        var quit = Ui.Find<Button>(form, "退出群聊");
+        Assert.True(quit.Parent!.ClientRectangle.Contains(quit.Bounds));
         Ui.Field<TextBox>(form, "_notice").Text = "J10 新公告";
         await Ui.CallAsync(form, "UpdateNoticeAsync");
         Assert.Equal("J10 新公告", J.Str(J.Obj(await App.Api.GroupDetailAsync(100), "conv"), "notice"));

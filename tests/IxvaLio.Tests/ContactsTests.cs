@@ -84,6 +84,10 @@ public class ContactsTests
     public void J19_block_list_unblocks_with_a_double_click() => Ui.Run(async () =>
     {
         using var main = await ContactsTab();
+        var tools = Ui.Field<FlowLayoutPanel>(main, "_contactTools");
+        Assert.True(tools.ClientRectangle.Contains(Ui.Find<Button>(tools, "黑名单").Bounds));
+        var first = Ui.All(main).OfType<ContactRow>().First();
+        Assert.True(first.Parent!.Top + first.Top >= tools.Bottom);
         foreach (var b in Ui.Items(await App.Api.BlocksAsync(), "blocks")) await App.Api.UnblockAsync(J.Long(J.Obj(b, "user"), "id"));
         await Ui.CallAsync(main, "BlockListAsync");
         await Ui.Box("黑名单为空");

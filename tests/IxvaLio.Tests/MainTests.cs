@@ -114,12 +114,16 @@ public class MainTests
     [Fact]
     public void J14_pushed_messages_and_call_invites_reach_the_window() => Ui.Run(async () =>
     {
+        var li = await Ui.Other();
+        for (int i = 0; i < 15; i++) await li.SendTextAsync(101, "J14 填满 " + i);
         using var main = await Main();
         await Ui.Until(() => App.Ws.Connected, "WebSocket");
         var chat = await Open(main, 101);
-        var li = await Ui.Other();
+        await Ui.Until(() => Bubbles(chat).Any(m => m.Body == "J14 填满 14"), "消息");
         await li.SendTextAsync(101, "J14 推送");
         await Ui.Until(() => Bubbles(chat).Any(m => m.Body == "J14 推送"), "推送的消息");
+        var items = Ui.Field<Panel>(chat, "_messages").Controls;
+        Assert.InRange(items[items.Count - 1].Top - items[items.Count - 2].Bottom, 0, 8);
         await li.SendTextAsync(100, "J14 群消息");
         await Ui.Until(() => Rows(main).First(c => c.Id == 100).LastText == "J14 群消息", "列表刷新");
 
@@ -139,6 +143,9 @@ public class MainTests
         Assert.Equal("张三", Ui.All(content).OfType<ProfileAvatar>().Single().DisplayName);
         var texts = Ui.All(content).Select(c => c.Text).ToList();
         foreach (var t in new[] { "张三", Ui.Me, "钱包（USDT）", "设置", "朋友圈", "我的二维码", "通知中心", "退出登录" }) Assert.Contains(t, texts);
+        Ui.Call(main, "SelectTab", 0);
+        var chat = await Open(main, 101);
+        Assert.Same(chat, content.GetChildAtPoint(new Point(content.Width / 2, content.Height / 2)));
     });
 
     [Fact]

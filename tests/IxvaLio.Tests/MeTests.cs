@@ -125,8 +125,20 @@ public class MeTests
         using var form = await Ui.Shown(new SettingsForm());
         var status = Ui.Field<Label>(form, "_status");
         Ui.Field<TextBox>(form, "_signature").Text = "J25 签名";
+        Ui.Field<TextBox>(form, "_nickname").Text = "J25 张三";
         await Ui.CallAsync(form, "SaveProfileAsync");
         Assert.Equal("资料已保存", status.Text);
+        Assert.Equal("J25 张三", App.Current.Nickname);
+        Ui.Field<TextBox>(form, "_nickname").Text = "张三";
+        await Ui.CallAsync(form, "SaveProfileAsync");
+        Theme.SetDark(true);
+        Theme.Load();
+        try
+        {
+            using var dark = new SettingsForm();
+            Assert.All(Ui.All(dark).OfType<Button>(), b => Assert.True(Math.Abs(b.ForeColor.GetBrightness() - b.BackColor.GetBrightness()) > 0.4f, b.Text));
+        }
+        finally { Theme.SetDark(false); Theme.Load(); }
 
         foreach (var (from, to) in new[] { (Ui.Pwd, "newpass123"), ("newpass123", Ui.Pwd) })
         {
