@@ -59,7 +59,8 @@ public class ContactsTests
             Ui.Click(f, "搜索");
             await Dialogs.DoubleClickItem("孙七")(f);
             await Ui.Box("好友申请已发送");
-            f.Close();
+            // Mono ignores Close() on a form that a message box still disables; DialogResult ends it once the box is gone.
+            f.DialogResult = DialogResult.Cancel;
         });
         await Ui.CallAsync(main, "AddFriendAsync");
         var sun = await Ui.Other("13800000005");
