@@ -93,7 +93,7 @@ internal sealed class SettingsForm : Form
         return p;
     }
 
-    private static Button Btn(string text) => new() { Text = text, Width = 440, Height = 40, FlatStyle = FlatStyle.Flat, BackColor = Theme.Card, ForeColor = Theme.Text, Margin = new Padding(0, 8, 0, 0) };
+    internal static Button Btn(string text) => new() { Text = text, Width = 440, Height = 40, FlatStyle = FlatStyle.Flat, BackColor = Theme.Card, ForeColor = Theme.Text, Margin = new Padding(0, 8, 0, 0) };
 
     private async Task SaveProfileAsync()
     {

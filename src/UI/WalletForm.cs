@@ -24,24 +24,24 @@ internal sealed class WalletForm : Form
         var title = new Label { Text = "钱包", Font = Theme.FontTitle, ForeColor = Theme.Text, Dock = DockStyle.Top, Height = 46, Padding = new Padding(18, 10, 0, 0) };
         var body = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(18) };
         body.Controls.Add(_balance);
-        var topUp = Btn("USDT 充值");
+        var topUp = SettingsForm.Btn("USDT 充值");
         topUp.Click += async (_, _) => await TopUpAsync();
         body.Controls.Add(topUp);
-        var sync = Btn("刷新充值状态");
+        var sync = SettingsForm.Btn("刷新充值状态");
         sync.Click += async (_, _) => await SyncAsync();
         body.Controls.Add(sync);
         body.Controls.Add(_order);
         body.Controls.Add(_address);
-        var setAddress = Btn("设置提现地址");
+        var setAddress = SettingsForm.Btn("设置提现地址");
         setAddress.Click += async (_, _) => await SetAddressAsync();
         body.Controls.Add(setAddress);
-        var withdraw = Btn("提现");
+        var withdraw = SettingsForm.Btn("提现");
         withdraw.Click += async (_, _) => await WithdrawAsync();
         body.Controls.Add(withdraw);
-        var transfer = Btn("转账");
+        var transfer = SettingsForm.Btn("转账");
         transfer.Click += async (_, _) => await TransferAsync();
         body.Controls.Add(transfer);
-        var records = Btn("转账记录");
+        var records = SettingsForm.Btn("转账记录");
         records.Click += async (_, _) => await TransfersAsync();
         body.Controls.Add(records);
 
@@ -50,8 +50,6 @@ internal sealed class WalletForm : Form
         Controls.Add(title);
         Shown += async (_, _) => { await LoadBalanceAsync(); await LoadAddressAsync(); };
     }
-
-    private static Button Btn(string text) => new() { Text = text, Width = 440, Height = 40, FlatStyle = FlatStyle.Flat, BackColor = Theme.Card, ForeColor = Theme.Text, Margin = new Padding(0, 8, 0, 0) };
 
     private static string Usdt(long atoms) => (atoms / 1_000_000m).ToString("0.######", CultureInfo.InvariantCulture);
 
