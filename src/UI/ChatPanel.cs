@@ -262,6 +262,7 @@ sealed class ChatPanel : UserControl
         int x = message.Mine ? Math.Max(16, _messages.ClientSize.Width - bubbleCtrl.Width - 20) : 16;
         bubbleCtrl.Location = new(x, _lastY + _messages.AutoScrollPosition.Y);
         _lastY += bubbleCtrl.Height + 6;
+        bubbleCtrl.Tag = message;
         _messages.Controls.Add(bubbleCtrl);
 
         // Read receipts are drawn only for your own messages that have a positive sequence number.
@@ -451,7 +452,7 @@ sealed class ChatPanel : UserControl
         foreach (Control c in _messages.Controls)
         {
             if (c is MessageBubble b) { b.Selected = false; b.Invalidate(); }
-            else c.BackColor = Theme.BubbleOther;
+            else if (c.Tag is Message m) c.BackColor = m.Mine ? Theme.BubbleSelf : Theme.BubbleOther;
         }
     }
 
@@ -459,7 +460,7 @@ sealed class ChatPanel : UserControl
     {
         if (_selected.Contains(m.Id)) _selected.Remove(m.Id); else _selected.Add(m.Id);
         if (bubble is MessageBubble mb) { mb.Selected = _selected.Contains(m.Id); mb.Invalidate(); }
-        else bubble.BackColor = _selected.Contains(m.Id) ? Color.FromArgb(180, 149, 236, 105) : Theme.BubbleOther;
+        else bubble.BackColor = _selected.Contains(m.Id) ? Color.FromArgb(180, 149, 236, 105) : m.Mine ? Theme.BubbleSelf : Theme.BubbleOther;
         UpdateSelectBar();
     }
 

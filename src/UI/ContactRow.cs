@@ -26,7 +26,7 @@ internal sealed class ContactRow : UserControl
     {
         Graphics g = e.Graphics;
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        g.Clear(_hover ? Color.FromArgb(236, 236, 236) : Theme.BgList);
+        g.Clear(_hover ? Theme.BgChat : Theme.BgList);
 
         // Centres the avatar vertically: (64 - 44) / 2 = 10.
         var avatar = new Rectangle(14, (Height - 44) / 2, 44, 44);

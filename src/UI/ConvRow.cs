@@ -50,7 +50,7 @@ internal sealed class ConvRow : UserControl
     {
         Graphics g = e.Graphics;
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        g.Clear(_hover ? Color.FromArgb(236, 236, 236) : Theme.BgList);
+        g.Clear(_hover ? Theme.BgChat : Theme.BgList);
 
         // Centres the avatar vertically: (72 - 46) / 2 = 13.
         var avatar = new Rectangle(14, (Height - 46) / 2, 46, 46);

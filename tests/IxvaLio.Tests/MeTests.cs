@@ -137,6 +137,11 @@ public class MeTests
         {
             using var dark = new SettingsForm();
             Assert.All(Ui.All(dark).OfType<Button>(), b => Assert.True(Math.Abs(b.ForeColor.GetBrightness() - b.BackColor.GetBrightness()) > 0.4f, b.Text));
+            using var row = new ConvRow(new Conv { Id = 101, Name = "李四" }) { Width = 300 };
+            Ui.Call(row, "OnMouseEnter", EventArgs.Empty);
+            using var bmp = new Bitmap(row.Width, row.Height);
+            row.DrawToBitmap(bmp, new Rectangle(0, 0, row.Width, row.Height));
+            Assert.True(Math.Abs(bmp.GetPixel(2, 2).GetBrightness() - Theme.Text.GetBrightness()) > 0.4f);
         }
         finally { Theme.SetDark(false); Theme.Load(); }
 
