@@ -257,13 +257,13 @@ sealed class ChatPanel : UserControl
             bubbleCtrl = FileBubble(message);
         else
         { var mb = new MessageBubble(message, first); mb.ShowAvatar = first; bubbleCtrl = mb; }
+        bubbleCtrl.Tag = message;
+        _messages.Controls.Add(bubbleCtrl);
         // Your own messages are right-aligned with a 20 px margin but never start left of 16 px.
         // In an 800 px wide area a 220 px bubble goes at x = 560.
         int x = message.Mine ? Math.Max(16, _messages.ClientSize.Width - bubbleCtrl.Width - 20) : 16;
         bubbleCtrl.Location = new(x, _lastY + _messages.AutoScrollPosition.Y);
         _lastY += bubbleCtrl.Height + 6;
-        bubbleCtrl.Tag = message;
-        _messages.Controls.Add(bubbleCtrl);
 
         // Read receipts are drawn only for your own messages that have a positive sequence number.
         // A reader counts once its lastReadSeq reaches this message's Seq. With reads at 10, 7 and

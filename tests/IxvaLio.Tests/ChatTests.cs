@@ -27,7 +27,9 @@ public class ChatTests
         Assert.All(sent, m => Assert.NotEqual("", m.FileUrl));
         var area = Ui.Field<Panel>(chat, "_messages");
         await Ui.Until(() => Ui.All(area).OfType<PictureBox>().Any(p => p.Image != null), "图片气泡");
-        Assert.Contains(Ui.All(area).OfType<LinkLabel>(), l => l.Text == "[文件] j6-report.bin  3 KB");
+        var file = Ui.All(area).OfType<LinkLabel>().Single(l => l.Text == "[文件] j6-report.bin  3 KB");
+        Assert.True(file.Right <= area.ClientSize.Width, "文件气泡超出右边");
+        Assert.True(area.Controls[area.Controls.IndexOf(file) + 1].Top >= file.Bottom, "未读被文件气泡盖住");
     });
 
     [Fact]
