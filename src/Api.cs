@@ -127,6 +127,14 @@ sealed class Api
     public Task<JsonElement> TransferMoneyAsync(long toUserId, long amountAtoms, string note) => Req("POST", "/api/wallet/transfer", new { toUserId, amountAtoms, note });
     public Task<JsonElement> WithdrawAsync(long amountAtoms, string address) => Req("POST", "/api/wallet/withdraw", new { amountAtoms, address });
 
+    /// <summary>上传用的媒体类型，按扩展名给出；不认识的扩展名用 fallback。</summary>
+    public static string MimeOf(string path, string fallback) => Path.GetExtension(path).ToLowerInvariant() switch
+    {
+        ".png" => "image/png", ".gif" => "image/gif", ".webp" => "image/webp",
+        ".mov" => "video/quicktime", ".m4v" => "video/x-m4v", ".webm" => "video/webm", ".mkv" => "video/x-matroska",
+        _ => fallback
+    };
+
     /// <summary>
     /// The whole file is read into memory. Unlike Req, an empty success body is not allowed here,
     /// because JsonDocument.Parse throws on it.

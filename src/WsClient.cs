@@ -33,8 +33,10 @@ internal sealed class WsClient : IDisposable
         if (string.IsNullOrEmpty(token)) return;
         _cts = new CancellationTokenSource();
         // Runs on the thread pool, and the awaits use ConfigureAwait(false), so OnEvent and
-        // OnConnectionChanged fire off the UI thread. UI subscribers must marshal.
-        _ = Task.Run(() => LoopAsync(token, _cts.Token));
+        // OnConnectionChanged fire off the UI thread. UI subscribers must marshal. The token is
+        // taken now, so a later Connect cannot hand its own to this loop.
+        var ct = _cts.Token;
+        _ = Task.Run(() => LoopAsync(token, ct));
     }
 
     public void Disconnect()
@@ -56,9 +58,10 @@ internal sealed class WsClient : IDisposable
         var url = (Api.BaseUrl.StartsWith("https") ? "wss" + Api.BaseUrl.Substring(5) : "ws" + Api.BaseUrl.Substring(4)) + "/ws?token=" + Uri.EscapeDataString(token);
         while (!ct.IsCancellationRequested)
         {
+            ClientWebSocket? socket = null;
             try
             {
-                var socket = new ClientWebSocket();
+                socket = new ClientWebSocket();
                 socket.Options.Proxy = WebRequest.DefaultWebProxy;
                 socket.Options.KeepAliveInterval = TimeSpan.FromSeconds(25);
                 await socket.ConnectAsync(new Uri(url), ct).ConfigureAwait(false);
@@ -97,11 +100,16 @@ internal sealed class WsClient : IDisposable
             finally
             {
                 // This runs after every attempt, so listeners also get false after a connect that
-                // never reported true.
-                Connected = false;
-                OnConnectionChanged?.Invoke(false);
-                try { _socket?.Dispose(); } catch { }
-                _socket = null;
+                // never reported true. A cancelled loop has been replaced or disconnected, so it
+                // leaves the state, and the shared socket field, to the next loop; it disposes only
+                // its own socket, also when the connect failed.
+                if (!ct.IsCancellationRequested)
+                {
+                    Connected = false;
+                    OnConnectionChanged?.Invoke(false);
+                }
+                try { socket?.Dispose(); } catch { }
+                lock (_stateLock) { if (_socket == socket) _socket = null; }
             }
 
             if (ct.IsCancellationRequested) break;

@@ -18,6 +18,7 @@ internal sealed class CallForm : Form
     private readonly string _kind; // audio/video
     private bool _tokenInjected;
     private bool _started;
+    private bool _hangingUp;
 
     public CallForm(long convId, bool group, long peerId, string peerName, string kind)
     {
@@ -39,9 +40,12 @@ internal sealed class CallForm : Form
         Controls.Add(_web);
 
         Load += async (_, _) => await InitAsync();
-        FormClosing += async (_, _) =>
+        FormClosing += async (_, e) =>
         {
-            // 窗口关闭前挂断通话，避免残留
+            // 窗口关闭前挂断通话，避免残留。用户关窗时先取消这次关闭，挂断脚本执行完再关；
+            // 之后的关闭（包括等待期间再点一次）直接放行。
+            if (_hangingUp) return;
+            if (e.CloseReason == CloseReason.UserClosing) _hangingUp = e.Cancel = true;
             try
             {
                 if (_web.CoreWebView2 != null)
@@ -49,6 +53,7 @@ internal sealed class CallForm : Form
                         "try{if(window.IM&&IM.call&&IM.call.active&&IM.call.active())IM.call.hangup();}catch(e){}");
             }
             catch { }
+            if (_hangingUp && !IsDisposed) BeginInvoke(new Action(Close));
         };
     }
 
@@ -56,11 +61,18 @@ internal sealed class CallForm : Form
     {
         try
         {
-            // Autoplay lets call audio play without a click. The fake-ui flag grants camera and
-            // microphone requests without a prompt.
+            // Autoplay lets call audio play without a click. Camera and microphone requests are
+            // granted without a prompt only to the call page's own origin; any other origin or
+            // permission keeps the default, and the browser asks the user.
             var env = await CoreWebView2Environment.CreateAsync(null, null, new CoreWebView2EnvironmentOptions(
-                "--autoplay-policy=no-user-gesture-required --use-fake-ui-for-media-stream"));
+                "--autoplay-policy=no-user-gesture-required"));
             await _web.EnsureCoreWebView2Async(env);
+            _web.CoreWebView2.PermissionRequested += (_, e) =>
+            {
+                if (e.Uri.StartsWith("https://im.chat-service.example/", StringComparison.Ordinal)
+                    && (e.PermissionKind == CoreWebView2PermissionKind.Camera || e.PermissionKind == CoreWebView2PermissionKind.Microphone))
+                    e.State = CoreWebView2PermissionState.Allow;
+            };
             _web.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
             _web.CoreWebView2.Settings.IsStatusBarEnabled = false;
             _web.CoreWebView2.Settings.AreDevToolsEnabled = false;

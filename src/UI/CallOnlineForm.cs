@@ -156,6 +156,10 @@ internal sealed class CallOnlineForm : Form
             };
             _web.CoreWebView2.Navigate("https://im.chat-service.example/");
         }
-        catch { HideToBackground(); }
+        catch (Exception ex)
+        {
+            HideToBackground();
+            MessageBox.Show("后台通话引擎初始化失败，将收不到 PC 来电：" + ex.Message, "云语通话", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
     }
 }

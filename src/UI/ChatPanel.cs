@@ -68,7 +68,7 @@ sealed class ChatPanel : UserControl
         info.Bounds = new(0, 0, 72, 32); info.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         info.FlatAppearance.BorderColor = Theme.Line;
         info.Visible = _group;
-        info.Click += (_, _) => new GroupInfoForm(ConvId, TitleText).ShowDialog(this);
+        info.Click += (_, _) => { using var f = new GroupInfoForm(ConvId, TitleText); f.ShowDialog(this); };
         var sticker = new Button { Text = "表情包" };
         sticker.FlatStyle = FlatStyle.Flat; sticker.Font = Theme.FontUI; sticker.ForeColor = Theme.Text;
         sticker.Bounds = new(0, 0, 72, 32); sticker.Anchor = AnchorStyles.Top | AnchorStyles.Right;
@@ -133,9 +133,10 @@ sealed class ChatPanel : UserControl
         var fav = new Button { Text = "收藏", Bounds = new(120, 8, 70, 30) }; fav.FlatStyle = FlatStyle.Flat;
         fav.Click += async (_, _) => await FavoriteSelectedAsync();
         var fwd = new Button { Text = "转发", Bounds = new(196, 8, 70, 30) }; fwd.FlatStyle = FlatStyle.Flat;
-        fwd.Click += async (_, _) => await ForwardSelectedAsync();
+        // A failed request is shown, and the selection stays for another try.
+        fwd.Click += async (_, _) => { try { await ForwardSelectedAsync(); } catch (Exception ex) { ShowToast(ex.Message); } };
         var del = new Button { Text = "删除", Bounds = new(272, 8, 70, 30) }; del.FlatStyle = FlatStyle.Flat;
-        del.Click += async (_, _) => await DeleteSelectedAsync();
+        del.Click += async (_, _) => { try { await DeleteSelectedAsync(); } catch (Exception ex) { ShowToast(ex.Message); } };
         var cancel = new Button { Text = "取消", Bounds = new(348, 8, 70, 30) }; cancel.FlatStyle = FlatStyle.Flat;
         cancel.Click += (_, _) => ExitSelectMode();
         _selectBar.Controls.AddRange(new Control[] { _selectCount, fav, fwd, del, cancel });
@@ -177,7 +178,8 @@ sealed class ChatPanel : UserControl
             string u = _avatarUrl.StartsWith("http") ? _avatarUrl : "https://im.chat.example" + _avatarUrl;
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(12) };
             var bytes = await http.GetByteArrayAsync(u);
-            using var ms = new System.IO.MemoryStream(bytes);
+            // The stream is left open: the image reads from it for as long as it lives.
+            var ms = new System.IO.MemoryStream(bytes);
             var img = System.Drawing.Image.FromStream(ms);
             _avatarPic.Image = img;
         }
@@ -301,9 +303,9 @@ sealed class ChatPanel : UserControl
         _lastY = y;
         foreach (Control c in _messages.Controls)
         {
-            // Each control's side is inferred from whether its right edge is past the middle, so a
-            // right-aligned bubble stays on the right after the width changes.
-            int x = c.Right > _messages.ClientSize.Width / 2 ? _messages.ClientSize.Width - c.Width - 20 : 16;
+            // A bubble keeps the side of its message (own on the right). A read-receipt label has no
+            // message, so its side is inferred from whether its right edge is past the middle.
+            int x = (c.Tag is Message m ? m.Mine : c.Right > _messages.ClientSize.Width / 2) ? _messages.ClientSize.Width - c.Width - 20 : 16;
             c.Location = new(x, c.Location.Y);
             // This keeps the 20 px right margin when the panel is narrower than the control plus
             // margins, even if that moves the control left of 16 px.
@@ -376,7 +378,8 @@ sealed class ChatPanel : UserControl
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
                 var bytes = await http.GetByteArrayAsync(url);
-                using var ms = new System.IO.MemoryStream(bytes);
+                // The stream is left open: the image reads from it for as long as it lives.
+                var ms = new System.IO.MemoryStream(bytes);
                 var img = System.Drawing.Image.FromStream(ms);
                 pic.BeginInvoke(() => pic.Image = img);
             }
@@ -414,7 +417,7 @@ sealed class ChatPanel : UserControl
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         try
         {
-            string mime = image ? "image/jpeg" : "application/octet-stream";
+            string mime = image ? Api.MimeOf(dialog.FileName, "image/jpeg") : "application/octet-stream";
             var file = await App.Api.UploadAsync(dialog.FileName, mime);
             // The "msg" object in the send response becomes the appended message. Files are sent
             // with empty text.
@@ -429,7 +432,8 @@ sealed class ChatPanel : UserControl
     {
         // Bubbles are disposed, not only removed. Layout state is reset so the reloaded list
         // stacks from the top again with a fresh sender run.
-        foreach (Control c in _messages.Controls) c.Dispose();
+        // Dispose removes each bubble from the collection, so a copy is walked.
+        foreach (var c in _messages.Controls.Cast<Control>().ToArray()) c.Dispose();
         _messages.Controls.Clear();
         _lastY = 8; _lastFromId = 0;
         await LoadMessagesAsync();

@@ -23,7 +23,8 @@ internal sealed class ConvRow : UserControl
             var url = _conv.AvatarUrl.StartsWith("http") ? _conv.AvatarUrl : "https://im.app.example" + _conv.AvatarUrl;
             using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(12) };
             var data = await client.GetByteArrayAsync(url);
-            using var ms = new MemoryStream(data);
+            // The stream is left open: the image reads from it for as long as it lives.
+            var ms = new MemoryStream(data);
             var img = Image.FromStream(ms);
             _avatarImg = img;
             Invalidate();

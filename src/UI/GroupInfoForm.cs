@@ -9,6 +9,7 @@ internal sealed class GroupInfoForm : Form
     private readonly long _convId;
     private readonly TextBox _notice = new();
     private readonly ListBox _members = new();
+    private readonly List<long> _memberIds = new();
     private readonly Label _status = new();
 
     public GroupInfoForm(long convId, string name)
@@ -105,6 +106,7 @@ internal sealed class GroupInfoForm : Form
             var conv = J.Obj(data, "conv");
             _notice.Text = J.Str(conv, "notice");
             _members.Items.Clear();
+            _memberIds.Clear();
             if (data.TryGetProperty("members", out var members) && members.ValueKind == JsonValueKind.Array)
             {
                 foreach (var u in members.EnumerateArray())
@@ -113,6 +115,7 @@ internal sealed class GroupInfoForm : Form
                     var role = J.Str(u, "role");
                     var tag = role == "owner" ? "（群主）" : role == "admin" ? "（管理员）" : "";
                     _members.Items.Add(J.Str(user, "nickname") + tag);
+                    _memberIds.Add(J.Long(user, "id"));
                 }
             }
             _status.Text = "成员 " + _members.Items.Count + " 人 · 长按操作可在手机端完成";
@@ -133,15 +136,16 @@ internal sealed class GroupInfoForm : Form
     private async Task MuteAsync()
     {
         if (_members.SelectedIndex < 0) { MessageBox.Show(this, "请先在列表中选择成员", "提示"); return; }
-        // 重新拉取一份，按索引取 userId
-        var data = await App.Api.GroupDetailAsync(_convId);
-        var idx = 0;
+        // 重新拉取一份，确认列表里选中的那个 userId 仍在群里（成员可能已变动，不能按索引取）
+        JsonElement data;
+        try { data = await App.Api.GroupDetailAsync(_convId); }
+        catch (Exception e) { MessageBox.Show(this, e.Message, "禁言失败（仅群主可操作）"); return; }
         long userId = 0;
-        if (data.TryGetProperty("members", out var list) && list.ValueKind == JsonValueKind.Array)
+        if (data.TryGetProperty("members", out var list) && list.ValueKind == JsonValueKind.Array && _members.SelectedIndex < _memberIds.Count)
         {
             foreach (var m in list.EnumerateArray())
             {
-                if (idx++ == _members.SelectedIndex)
+                if (J.Long(J.Obj(m, "user"), "id") == _memberIds[_members.SelectedIndex])
                 {
                     userId = J.Long(J.Obj(m, "user"), "id");
                     break;

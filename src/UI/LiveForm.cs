@@ -31,7 +31,8 @@ internal sealed class LiveForm : Form
             var token = (App.Current.Token ?? "").Replace("'", "\\'");
             await _web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
                 "try{localStorage.setItem('imchat_token','" + token + "');}catch(e){}");
-            _web.CoreWebView2.PermissionRequested += (_, e) => { try { e.State = CoreWebView2PermissionState.Allow; } catch { } };
+            // 只放行直播页自己来源的权限请求；其他来源保持默认，由浏览器询问用户。
+            _web.CoreWebView2.PermissionRequested += (_, e) => { try { if (e.Uri.StartsWith("https://chat.example/", StringComparison.Ordinal)) e.State = CoreWebView2PermissionState.Allow; } catch { } };
             _web.Source = new Uri("https://chat.example/live.html");
         }
         catch (Exception e)

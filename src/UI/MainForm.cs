@@ -433,7 +433,8 @@ internal sealed class MainForm : Form
         _listFlow.SuspendLayout();
         // Disposing rows before Clear matters because Controls.Clear only detaches controls and
         // does not dispose them. Every re-render would otherwise leak the old rows' handles.
-        foreach (Control c in _listFlow.Controls) c.Dispose();
+        // Dispose removes each row from the collection, so a copy is walked.
+        foreach (var c in _listFlow.Controls.Cast<Control>().ToArray()) c.Dispose();
         _listFlow.Controls.Clear();
         foreach (var conv in _convs)
         {
@@ -453,7 +454,8 @@ internal sealed class MainForm : Form
     {
         if (_tab != 1) return;
         _listFlow.SuspendLayout();
-        foreach (Control c in _listFlow.Controls) c.Dispose();
+        // A row does not dispose the menu it was given, so each menu goes with its row.
+        foreach (var c in _listFlow.Controls.Cast<Control>().ToArray()) { c.ContextMenuStrip?.Dispose(); c.Dispose(); }
         _listFlow.Controls.Clear();
         foreach (var contact in _contacts)
         {
@@ -506,9 +508,9 @@ internal sealed class MainForm : Form
         _chat = new ChatPanel(conv);
         // 自己发出的消息也刷新会话列表，和收到推送时一样。
         _chat.MessageSent += sent => _ = LoadConvsAsync();
+        // The profile card may still be in _content: it is disposed so the chat is all that is there.
+        foreach (var card in _content.Controls.Cast<Control>().ToArray()) card.Dispose();
         _content.Controls.Add(_chat);
-        // The profile card may still be in _content, so the chat is brought in front of it.
-        _chat.BringToFront();
         // Unread is cleared locally so the re-rendered row loses its badge without waiting for the
         // next refresh.
         conv.Unread = 0;
@@ -523,6 +525,8 @@ internal sealed class MainForm : Form
     {
         // The chat is disposed here because Controls.Clear below would only detach it.
         if (_chat != null) { _content.Controls.Remove(_chat); _chat.Dispose(); _chat = null; }
+        // So is an earlier profile card.
+        foreach (var old in _content.Controls.Cast<Control>().ToArray()) old.Dispose();
         _content.Controls.Clear();
 
         var card = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Card };
@@ -541,7 +545,7 @@ internal sealed class MainForm : Form
         wallet.Size = new Size(180, 40);
         wallet.Location = new Point(60, 250);
         wallet.FlatAppearance.BorderColor = Theme.Line;
-        wallet.Click += (_, _) => new WalletForm().ShowDialog(this);
+        wallet.Click += (_, _) => { using var f = new WalletForm(); f.ShowDialog(this); };
 
         var moments = new Button { Text = "朋友圈" };
         moments.FlatStyle = FlatStyle.Flat;
@@ -551,7 +555,7 @@ internal sealed class MainForm : Form
         moments.Size = new Size(180, 40);
         moments.Location = new Point(60, 406);
         moments.FlatAppearance.BorderColor = Theme.Line;
-        moments.Click += (_, _) => new MomentsForm(0L, null).ShowDialog(this);
+        moments.Click += (_, _) => { using var f = new MomentsForm(0L, null); f.ShowDialog(this); };
 
         var qrMe = new Button { Text = "我的二维码" };
         qrMe.FlatStyle = FlatStyle.Flat;
@@ -575,7 +579,7 @@ internal sealed class MainForm : Form
         notify.Size = new Size(180, 40);
         notify.Location = new Point(60, 510);
         notify.FlatAppearance.BorderColor = Theme.Line;
-        notify.Click += (_, _) => new NotificationsForm().ShowDialog(this);
+        notify.Click += (_, _) => { using var f = new NotificationsForm(); f.ShowDialog(this); };
 
         var settings = new Button { Text = "设置", Size = new Size(180, 40), Location = new Point(60, 302) };
         settings.FlatStyle = FlatStyle.Flat;
@@ -583,7 +587,7 @@ internal sealed class MainForm : Form
         settings.ForeColor = Theme.Text;
         settings.BackColor = Theme.BgList;
         settings.FlatAppearance.BorderColor = Theme.Line;
-        settings.Click += (_, _) => new SettingsForm().ShowDialog(this);
+        settings.Click += (_, _) => { using var f = new SettingsForm(); f.ShowDialog(this); };
 
         var logout = new Button { Text = "退出登录" };
         logout.FlatStyle = FlatStyle.Flat;

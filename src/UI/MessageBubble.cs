@@ -7,6 +7,7 @@ internal sealed class MessageBubble : Control
     public MessageBubble(Message message, bool showAvatar)
     {
         _message = message;
+        ShowAvatar = showAvatar;
         DoubleBuffered = true;
         var tw = TextRenderer.MeasureText(message.Display, Theme.FontMsg, new Size(420, int.MaxValue), TextFormatFlags.WordBreak);
         // Text wraps at 420 px, and 24 px of side padding is added, with the total clamped to

@@ -63,8 +63,8 @@ internal sealed class MomentsForm : Form
             // previous cards on screen.
             var result = await App.Api.MomentsAsync(_userId);
             _list.SuspendLayout();
-            // Clear only detaches the cards, so they are disposed first.
-            foreach (var c in _list.Controls.Cast<Control>().ToArray()) c.Dispose();
+            // Clear only detaches the cards, so they are disposed first, with the pictures they show.
+            foreach (var c in _list.Controls.Cast<Control>().ToArray()) { foreach (var p in c.Controls.OfType<PictureBox>()) p.Image?.Dispose(); c.Dispose(); }
             _list.Controls.Clear();
             if (result.TryGetProperty("moments", out var moments) && moments.ValueKind == JsonValueKind.Array)
                 foreach (var m in moments.EnumerateArray())
@@ -140,7 +140,11 @@ internal sealed class MomentsForm : Form
         var likeButton = new Button { Text = (J.Bool(m, "likedByMe") ? "取消赞" : "赞") + (likeCount > 0 ? "(" + likeCount + ")" : ""), FlatStyle = FlatStyle.Flat, Bounds = new Rectangle(12, y, 80, 28) };
         // The same call serves both like and unlike, and the reload then redraws the button from
         // the server's state.
-        likeButton.Click += async (_, _) => { await App.Api.LikeMomentAsync(J.Long(m, "id")); await LoadAsync(); };
+        likeButton.Click += async (_, _) =>
+        {
+            try { await App.Api.LikeMomentAsync(J.Long(m, "id")); await LoadAsync(); }
+            catch (Exception ex) { MessageBox.Show(this, ex.Message, "点赞失败"); }
+        };
         var commentButton = new Button { Text = "评论", FlatStyle = FlatStyle.Flat, Bounds = new Rectangle(100, y, 80, 28) };
         commentButton.Click += async (_, _) => await CommentAsync(J.Long(m, "id"));
         // Delete is offered only when the post's author id equals the signed-in uid.
@@ -148,8 +152,8 @@ internal sealed class MomentsForm : Form
         deleteButton.Click += async (_, _) =>
         {
             if (MessageBox.Show(this, "删除这条动态？", "提示", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
-            await App.Api.DeleteMomentAsync(J.Long(m, "id"));
-            await LoadAsync();
+            try { await App.Api.DeleteMomentAsync(J.Long(m, "id")); await LoadAsync(); }
+            catch (Exception ex) { MessageBox.Show(this, ex.Message, "删除失败"); }
         };
         card.Controls.Add(likeButton);
         card.Controls.Add(commentButton);
@@ -177,7 +181,8 @@ internal sealed class MomentsForm : Form
             // leaves the placeholder.
             using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
             var bytes = await client.GetByteArrayAsync(url);
-            using var stream = new MemoryStream(bytes);
+            // The stream is left open: the image reads from it for as long as it lives.
+            var stream = new MemoryStream(bytes);
             var img = Image.FromStream(stream);
             pic.BeginInvoke(new Action(() => pic.Image = img));
         }
@@ -209,7 +214,7 @@ internal sealed class MomentsForm : Form
             if (dialog.ShowDialog(this) != DialogResult.OK) return;
             try
             {
-                var upload = await App.Api.UploadAsync(dialog.FileName, "image/jpeg");
+                var upload = await App.Api.UploadAsync(dialog.FileName, Api.MimeOf(dialog.FileName, "image/jpeg"));
                 // Each picture is uploaded as soon as it is picked, and only the returned file id
                 // is kept.
                 selected.Add(J.Str(J.Obj(upload, "file"), "id"));
@@ -224,7 +229,7 @@ internal sealed class MomentsForm : Form
             if (dialog.ShowDialog(this) != DialogResult.OK) return;
             try
             {
-                var upload = await App.Api.UploadAsync(dialog.FileName, "video/mp4");
+                var upload = await App.Api.UploadAsync(dialog.FileName, Api.MimeOf(dialog.FileName, "video/mp4"));
                 // A later video pick replaces the earlier id.
                 videoFileId = J.Str(J.Obj(upload, "file"), "id");
                 pickVideo.Text = "已选视频";
@@ -234,7 +239,7 @@ internal sealed class MomentsForm : Form
         panel.Controls.Add(text);
         panel.Controls.Add(pick);
         panel.Controls.Add(pickVideo);
-        var dlg = new Form { Text = "发表朋友圈", Size = new Size(460, 260), StartPosition = FormStartPosition.CenterParent, Font = Theme.FontUI };
+        using var dlg = new Form { Text = "发表朋友圈", Size = new Size(460, 260), StartPosition = FormStartPosition.CenterParent, Font = Theme.FontUI };
         panel.Dock = DockStyle.Fill;
         var buttons = new Button { Text = "发表", Dock = DockStyle.Bottom, Height = 36, DialogResult = DialogResult.OK };
         dlg.Controls.Add(panel);

@@ -1,5 +1,7 @@
 // 替身：Edge WebView2 浏览器引擎在这些机器上无法运行（它是渲染器），这里只保留 IxvaLio 调用到的成员。
-// 它不加载网页、不执行脚本：控件里依次显示收到的地址和脚本；导航与 location.reload() 在 UI 线程上触发 NavigationCompleted。
+// 它不加载网页、不执行脚本：控件里依次显示打开的地址和页面"执行"的脚本；脚本和真正的引擎一样在调用返回之后才在 UI 线程上执行，
+// 控件释放后不再执行；导航与 location.reload() 在 UI 线程上触发 NavigationCompleted。
+// RequestPermission 模拟页面申请权限：触发 PermissionRequested；程序没有处理时，--use-fake-ui-for-media-stream 会放行摄像头和麦克风。
 // 在 Windows 上 src/IxvaLio.csproj 引用真正的 Microsoft.Web.WebView2 包，不编译本文件夹。
 namespace Microsoft.Web.WebView2.Core;
 
@@ -11,10 +13,11 @@ public sealed class CoreWebView2EnvironmentOptions
 
 public sealed class CoreWebView2Environment
 {
-    CoreWebView2Environment() { }
+    CoreWebView2Environment(string arguments) => Arguments = arguments;
+    internal string Arguments { get; }
 
     public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder, string? userDataFolder, CoreWebView2EnvironmentOptions? options)
-        => Task.FromResult(new CoreWebView2Environment());
+        => Task.FromResult(new CoreWebView2Environment(options?.AdditionalBrowserArguments ?? ""));
 }
 
 public sealed class CoreWebView2Settings
@@ -25,6 +28,8 @@ public sealed class CoreWebView2Settings
 }
 
 public enum CoreWebView2PermissionState { Default, Allow, Deny }
+
+public enum CoreWebView2PermissionKind { UnknownPermission, Microphone, Camera }
 
 public sealed class CoreWebView2NavigationCompletedEventArgs : EventArgs
 {
@@ -41,15 +46,20 @@ public sealed class CoreWebView2WebMessageReceivedEventArgs : EventArgs
 
 public sealed class CoreWebView2PermissionRequestedEventArgs : EventArgs
 {
+    internal CoreWebView2PermissionRequestedEventArgs(string uri, CoreWebView2PermissionKind kind) { Uri = uri; PermissionKind = kind; }
+    public string Uri { get; }
+    public CoreWebView2PermissionKind PermissionKind { get; }
     public CoreWebView2PermissionState State { get; set; }
 }
 
 public sealed class CoreWebView2
 {
-    readonly Action<string> _show;
+    readonly Func<string, bool> _show;
     readonly SynchronizationContext? _ui;
+    readonly string _arguments;
 
-    internal CoreWebView2(Action<string> show, SynchronizationContext? ui) { _show = show; _ui = ui; }
+    /// <summary>show 把一行记进控件，控件已释放时返回 false。</summary>
+    internal CoreWebView2(Func<string, bool> show, SynchronizationContext? ui, string arguments) { _show = show; _ui = ui; _arguments = arguments; }
 
     public CoreWebView2Settings Settings { get; } = new();
     public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
@@ -64,9 +74,23 @@ public sealed class CoreWebView2
 
     public Task<string> ExecuteScriptAsync(string javaScript)
     {
-        _show(javaScript);
-        if (javaScript.Contains("location.reload()")) RaiseNavigationCompleted();
-        return Task.FromResult("null");
+        var done = new TaskCompletionSource<string>();
+        Post(() =>
+        {
+            if (_show(javaScript) && javaScript.Contains("location.reload()")) RaiseNavigationCompleted();
+            done.SetResult("null");
+        });
+        return done.Task;
+    }
+
+    /// <summary>页面（或其中的框架）从 uri 申请一项权限，返回最后的结果。</summary>
+    internal CoreWebView2PermissionState RequestPermission(string uri, CoreWebView2PermissionKind kind)
+    {
+        var e = new CoreWebView2PermissionRequestedEventArgs(uri, kind);
+        PermissionRequested?.Invoke(this, e);
+        bool media = kind == CoreWebView2PermissionKind.Camera || kind == CoreWebView2PermissionKind.Microphone;
+        return e.State == CoreWebView2PermissionState.Default && media && _arguments.Contains("--use-fake-ui-for-media-stream")
+            ? CoreWebView2PermissionState.Allow : e.State;
     }
 
     public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
@@ -76,9 +100,10 @@ public sealed class CoreWebView2
     }
 
     /// <summary>NavigationCompleted 在调用返回之后、在 UI 线程上触发。</summary>
-    void RaiseNavigationCompleted()
+    void RaiseNavigationCompleted() => Post(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(true)));
+
+    void Post(Action action)
     {
-        void Raise(object? _) => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(true));
-        if (_ui != null) _ui.Post(Raise, null); else Task.Run(() => Raise(null));
+        if (_ui != null) _ui.Post(_ => action(), null); else Task.Run(action);
     }
 }

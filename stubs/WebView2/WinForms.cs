@@ -1,4 +1,4 @@
-// 替身：Edge WebView2 控件（见 Core.cs）。控件里依次列出收到的地址和脚本。
+// 替身：Edge WebView2 控件（见 Core.cs）。控件里依次列出打开的地址和执行的脚本。
 using Microsoft.Web.WebView2.Core;
 
 namespace Microsoft.Web.WebView2.WinForms;
@@ -17,7 +17,7 @@ public class WebView2 : Control
 
     public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
     {
-        CoreWebView2 ??= new CoreWebView2(line => _log.Items.Add(line), SynchronizationContext.Current);
+        CoreWebView2 ??= new CoreWebView2(line => !IsDisposed && _log.Items.Add(line) >= 0, SynchronizationContext.Current, environment?.Arguments ?? "");
         return Task.CompletedTask;
     }
 

@@ -1,4 +1,5 @@
 using IxvaLio.UI;
+using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using static IxvaLio.Tests.MainTests;
 
@@ -9,6 +10,7 @@ public class CallTests
 {
     static ListBox Log(Form form) => Ui.All(Ui.Field<WebView2>(form, "_web")).OfType<ListBox>().Single();
     static List<string> Page(Form form) => Log(form).Items.Cast<string>().ToList();
+    static CoreWebView2PermissionState Ask(Form form, string uri) => Ui.Field<WebView2>(form, "_web").CoreWebView2!.RequestPermission(uri, CoreWebView2PermissionKind.Camera);
 
     [Fact]
     public void J11_a_video_call_injects_the_token_reloads_then_starts_with_this_conversation() => Ui.Run(async () =>
@@ -23,8 +25,10 @@ public class CallTests
         Assert.Equal("https://im.chat-service.example/", page[0]);
         Assert.Contains("localStorage.setItem('imchat_token','" + App.Current.Token + "');location.reload();", page[1]);
         Assert.Contains("IM.call.start({\"conv\":101,\"g\":\"direct\",\"peer\":{\"id\":2,\"name\":" + System.Text.Json.JsonSerializer.Serialize("李四") + "}},'video')", page[2]);
+        Assert.Equal((CoreWebView2PermissionState.Allow, CoreWebView2PermissionState.Default), (Ask(call, "https://im.chat-service.example/"), Ask(call, "https://ads.example/")));
         var log = Log(call);
         call.Close();
+        await Ui.Until(() => call.IsDisposed, "关闭通话窗口");
         Assert.Contains("IM.call.hangup()", log.Items.Cast<string>().Last());
     });
 
@@ -57,5 +61,6 @@ public class CallTests
         await Ui.Until(() => Page(live).Count == 2, "直播页");
         Assert.Equal("try{localStorage.setItem('imchat_token','" + App.Current.Token + "');}catch(e){}", Page(live)[0]);
         Assert.EndsWith("/live.html", Page(live)[1]);
+        Assert.Equal((CoreWebView2PermissionState.Allow, CoreWebView2PermissionState.Default), (Ask(live, "https://chat.example/live.html"), Ask(live, "https://ads.example/")));
     });
 }

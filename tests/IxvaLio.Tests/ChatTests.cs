@@ -107,10 +107,17 @@ public class ChatTests
         Assert.Equal(new[] { "J8 多选一" }, Ui.All(chat).OfType<MessageBubble>().Where(b => b.Selected).Select(b => Ui.Field<IxvaLio.Message>(b, "_message").Body));
         Ui.Call(Bubble(chat, "J8 多选二"), "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 50, 10, 0));
         Assert.Equal("已选择 2 条", Ui.Field<Label>(chat, "_selectCount").Text);
+        var shown = Ui.Field<Panel>(chat, "_messages").Controls.Cast<Control>().ToList();
         await Ui.CallAsync(chat, "DeleteSelectedAsync");
         Assert.DoesNotContain(await App.Api.MessagesAsync(102), m => m.Body.StartsWith("J8 多选"));
         Assert.DoesNotContain(Bubbles(chat), m => m.Body.StartsWith("J8 多选"));
         Assert.False(Ui.Field<Panel>(chat, "_selectBar").Visible);
+        Assert.All(shown, c => Assert.True(c.IsDisposed));
+
+        Ui.Menu(Ui.All(chat).OfType<MessageBubble>().Last(), "多选");
+        await App.Api.LogoutAsync();
+        Ui.Click(chat, "删除");
+        await Ui.Box("未登录或登录已过期");
     });
 
     [Fact]
@@ -169,9 +176,9 @@ public class ChatTests
         Assert.Equal("已禁言 10 分钟", Ui.Field<Label>(form, "_status").Text);
         var wang = await Ui.Other("13800000003");
         Assert.Equal("你已被禁言", (await Assert.ThrowsAsync<ApiException>(() => wang.SendTextAsync(100, "说话"))).Message);
-        using var asWang = new GroupInfoForm(100, "产品讨论群");
         App.Api.Token = wang.Token;
-        Ui.Field<ListBox>(asWang, "_members").Items.Add("x");
+        using var asWang = await Ui.Shown(new GroupInfoForm(100, "产品讨论群"));
+        await Ui.Until(() => Ui.Field<ListBox>(asWang, "_members").Items.Count == 3, "王五看到的成员");
         Ui.Field<ListBox>(asWang, "_members").SelectedIndex = 0;
         await Ui.CallAsync(asWang, "MuteAsync");
         await Ui.Box("仅群主或管理员可操作");
@@ -180,6 +187,10 @@ public class ChatTests
         Ui.Click(form, "群二维码");
         await Ui.Until(() => Ui.Field<Label>(form, "_status").Text.StartsWith("群二维码链接已复制"), "二维码");
         Assert.EndsWith("/qr/group/100", Clipboard.GetText());
+
+        await App.Api.LogoutAsync();
+        Ui.Click(form, "禁言选中成员");
+        await Ui.Box("未登录或登录已过期");
     });
 
     [Fact]

@@ -21,6 +21,9 @@ public class ContactsTests
     {
         using var main = await ContactsTab();
         Assert.Contains(Contacts(main), c => c.Name == "王五" && c.Sub == "13800000003");
+        var rows = Ui.All(main).OfType<ContactRow>().ToList();
+        Ui.Call(main, "RenderContactList");
+        Assert.All(rows, r => Assert.True(r.IsDisposed));
         Ui.Click(Row(main, "王五"));
         await Ui.Until(() => Ui.Field<ChatPanel?>(main, "_chat")?.ConvId == 102, "打开私聊");
     });

@@ -41,6 +41,9 @@ public class MainTests
         Assert.Equal(("产品讨论群", "J3 新消息"), (group.Name, group.LastText));
         Assert.True(group.Unread > 0 && group.LastAt > 0);
         Assert.Equal("李四", Rows(main).First(c => c.Id == 101).Name);
+        var rows = Ui.All(main).OfType<ConvRow>().ToList();
+        Ui.Call(main, "RenderConvList");
+        Assert.All(rows, r => Assert.True(r.IsDisposed));
 
         var rail = Ui.Field<RailPanel>(main, "_rail");
         await Task.Delay(300);
@@ -56,14 +59,17 @@ public class MainTests
     public void J4_opening_a_chat_shows_messages_receipts_and_clears_the_badge() => Ui.Run(async () =>
     {
         var li = await Ui.Other();
+        await li.SendTextAsync(101, "J4 " + string.Concat(Enumerable.Repeat("一条很长的消息，", 12)));
         await li.SendTextAsync(101, "J4 未读");
         using var main = await Main();
         Assert.True(Rows(main).First(c => c.Id == 101).Unread > 0);
         var chat = await Open(main, 101);
         await Ui.Until(() => Bubbles(chat).Any(m => m.Body == "J4 未读"), "消息");
+        main.Width -= 100;
+        await Task.Delay(200);
         var bubbles = Ui.All(chat).OfType<MessageBubble>().ToList();
         var area = Ui.Field<Panel>(chat, "_messages");
-        Assert.All(bubbles, b => Assert.Equal(Ui.Field<Message>(b, "_message").Mine, b.Left > area.ClientSize.Width / 2));
+        Assert.All(bubbles, b => Assert.Equal(Ui.Field<Message>(b, "_message").Mine, b.Left > 16));
         Assert.Contains(Ui.All(area).OfType<Label>(), l => l.Text == "已读");
         Assert.Equal(62, Ui.Field<Label>(chat, "_status").Left);
         Assert.Equal(0, Rows(main).First(c => c.Id == 101).Unread);
@@ -146,6 +152,7 @@ public class MainTests
         Ui.Call(main, "SelectTab", 0);
         var chat = await Open(main, 101);
         Assert.Same(chat, content.GetChildAtPoint(new Point(content.Width / 2, content.Height / 2)));
+        Assert.Equal(new Control[] { chat }, content.Controls.Cast<Control>());
     });
 
     [Fact]

@@ -82,6 +82,9 @@ public class MeTests
         Assert.False(Ui.Find<Button>(Card("J22 李四的照片"), "删除").Visible);
         Ui.Click(delete);
         await Ui.Until(() => !Ui.All(list).Any(c => c.Text == "J22 我的新动态"), "删除");
+        await li.DeleteMomentAsync(J.Long(Ui.Items(await li.MomentsAsync(2), "moments")[0], "id"));
+        Ui.Click(Card("J22 李四的照片"), "取消赞(1)");
+        await Ui.Box("动态不存在");
     });
 
     [Fact]
