@@ -69,6 +69,7 @@ public class MainTests
         await Task.Delay(200);
         var bubbles = Ui.All(chat).OfType<MessageBubble>().ToList();
         var area = Ui.Field<Panel>(chat, "_messages");
+        Assert.All(bubbles, b => Assert.Equal(Ui.Field<Message>(b, "_message").Mine, b.Left > area.ClientSize.Width / 2));
         Assert.All(bubbles, b => Assert.Equal(Ui.Field<Message>(b, "_message").Mine, b.Left > 16));
         Assert.Contains(Ui.All(area).OfType<Label>(), l => l.Text == "已读");
         Assert.Equal(62, Ui.Field<Label>(chat, "_status").Left);
