@@ -394,17 +394,17 @@ sealed class ChatPanel : UserControl
         string name = ExtraStr(m, "name", "文件");
         long size = 0;
         try { using var d = JsonDocument.Parse(string.IsNullOrEmpty(m.Extra) ? "{}" : m.Extra); var r = d.RootElement; if (r.TryGetProperty("size", out var sv) && sv.ValueKind == JsonValueKind.Number) size = sv.GetInt64(); } catch { }
-        var lable = new LinkLabel();
+        var label = new LinkLabel();
         // Size is shown in whole kilobytes, rounded down, so 1536 bytes reads "1 KB". When Extra
         // holds no size, the suffix is left out.
-        lable.Text = "[" + ("voice".Equals(m.Type) ? "语音" : "video".Equals(m.Type) ? "视频" : "文件") + "] " + name + (size > 0 ? "  " + (size / 1024) + " KB" : "");
-        lable.AutoSize = true; lable.Font = Theme.FontMsg; lable.LinkColor = Theme.Text;
-        lable.BackColor = m.Mine ? Theme.BubbleSelf : Theme.BubbleOther;
-        lable.Padding = new(12, 9, 12, 9);
-        lable.Cursor = Cursors.Hand;
+        label.Text = "[" + ("voice".Equals(m.Type) ? "语音" : "video".Equals(m.Type) ? "视频" : "文件") + "] " + name + (size > 0 ? "  " + (size / 1024) + " KB" : "");
+        label.AutoSize = true; label.Font = Theme.FontMsg; label.LinkColor = Theme.Text;
+        label.BackColor = m.Mine ? Theme.BubbleSelf : Theme.BubbleOther;
+        label.Padding = new(12, 9, 12, 9);
+        label.Cursor = Cursors.Hand;
         string url = Abs(m.FileUrl);
-        lable.Click += (_, _) => { if (url.Length == 0) return; try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true }); } catch { } };
-        return lable;
+        label.Click += (_, _) => { if (url.Length == 0) return; try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true }); } catch { } };
+        return label;
     }
 
     private async Task PickAndSendAsync(bool image)
