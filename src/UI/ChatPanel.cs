@@ -180,8 +180,7 @@ sealed class ChatPanel : UserControl
             var bytes = await http.GetByteArrayAsync(u);
             // The stream is left open: the image reads from it for as long as it lives.
             var ms = new System.IO.MemoryStream(bytes);
-            var img = System.Drawing.Image.FromStream(ms);
-            _avatarPic.Image = img;
+            _avatarPic.Image = System.Drawing.Image.FromStream(ms);
         }
         catch { }
     }
@@ -258,7 +257,7 @@ sealed class ChatPanel : UserControl
         else if ("file".Equals(message.Type) || "voice".Equals(message.Type) || "video".Equals(message.Type))
             bubbleCtrl = FileBubble(message);
         else
-        { var mb = new MessageBubble(message, first); mb.ShowAvatar = first; bubbleCtrl = mb; }
+            bubbleCtrl = new MessageBubble(message, first);
         bubbleCtrl.Tag = message;
         _messages.Controls.Add(bubbleCtrl);
         // Your own messages are right-aligned with a 20 px margin but never start left of 16 px.
@@ -551,16 +550,15 @@ sealed class ChatPanel : UserControl
         try
         {
             var convs = await App.Api.ConvsAsync();
-            var titles = new List<Conv>();
             using var form = new Form { Text = "转发到", Size = new(420, 460), StartPosition = FormStartPosition.CenterParent, Font = Theme.FontUI };
             var list = new ListBox { Dock = DockStyle.Fill, Font = Theme.FontUI };
-            // titles is filled in the same order as the list, so the selected index picks the
-            // matching conversation.
-            foreach (var c in convs) { titles.Add(c); list.Items.Add(c.Name); }
+            // The list is filled in the order of convs, so the selected index picks the matching
+            // conversation.
+            foreach (var c in convs) list.Items.Add(c.Name);
             list.DoubleClick += (_, _) => { if (list.SelectedIndex >= 0) form.DialogResult = DialogResult.OK; };
             form.Controls.Add(list);
             if (form.ShowDialog(this) != DialogResult.OK || list.SelectedIndex < 0) return;
-            await App.Api.ForwardMessagesAsync(new[] { m.Id }, new[] { titles[list.SelectedIndex].Id });
+            await App.Api.ForwardMessagesAsync(new[] { m.Id }, new[] { convs[list.SelectedIndex].Id });
             ShowToast("已转发");
         }
         catch (Exception ex) { ShowToast(ex.Message); }

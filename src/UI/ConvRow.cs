@@ -25,8 +25,7 @@ internal sealed class ConvRow : UserControl
             var data = await client.GetByteArrayAsync(url);
             // The stream is left open: the image reads from it for as long as it lives.
             var ms = new MemoryStream(data);
-            var img = Image.FromStream(ms);
-            _avatarImg = img;
+            _avatarImg = Image.FromStream(ms);
             Invalidate();
         }
         catch { /* 头像加载失败就用字母头像 */ }
