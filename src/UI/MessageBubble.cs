@@ -58,7 +58,7 @@ internal sealed class MessageBubble : Control
 
         if (Selected)
         {
-            using var pen = new Pen(Color.FromArgb(7, 193, 96), 2);
+            using var pen = new Pen(Theme.Green, 2);
             g.DrawRectangle(pen, bubble);
         }
 
