@@ -13,7 +13,6 @@ internal sealed class CallOnlineForm : Form
     private readonly WebView2 _web = new WebView2();
     private bool _connected;
     private bool _tokenInjected;
-    private bool _wasActive;
 
     public event Action? CallIncoming;
 
